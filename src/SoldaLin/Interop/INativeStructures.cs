@@ -60,3 +60,63 @@ public struct USB_WAIT_SECOND
     [MarshalAs(UnmanagedType.ByValArray, SizeConst = 27)]
     public byte[] byRes;
 }
+
+/// <summary>One attached USB reader, as enumerated.</summary>
+public struct USB_DEVICE_INFO
+{
+    public int dwSize;
+    public int dwIndex;
+    public int dwVID;
+    public int dwPID;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+    public byte[] szManufacturer;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+    public byte[] szDeviceName;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 48)]
+    public byte[] szSerialNumber;
+    public byte byHaveAudio;
+    public byte iColorType;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 260)]
+    public byte[] szDevicePath;
+    public byte byDeviceType;
+    public int dwBCD;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 249)]
+    public byte[] byRes;
+}
+
+/// <summary>USB login request; dwTimeout is in milliseconds.</summary>
+public struct USB_USER_LOGIN_INFO
+{
+    public int dwSize;
+    public int dwTimeout;
+    public int dwDevIndex;
+    public int dwVID;
+    public int dwPID;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+    public byte[] szUserName;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+    public byte[] szPassword;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 48)]
+    public byte[] szSerialNumber;
+    public byte byLoginMode;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+    public byte[] byRes2;
+    public int dwFd;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 248)]
+    public byte[] byRes;
+}
+
+/// <summary>The card on the reader: bySerialLen bytes of bySerial hold its serial.</summary>
+public struct USB_ACTIVATE_CARD_RES
+{
+    public int dwSize;
+    public byte byCardType;
+    public byte bySerialLen;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 10)]
+    public byte[] bySerial;
+    public byte bySelectVerifyLen;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+    public byte[] bySelectVerify;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 12)]
+    public byte[] byRes;
+}

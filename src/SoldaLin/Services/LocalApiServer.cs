@@ -255,7 +255,8 @@ public sealed class LocalApiServer : IDisposable
                     // saying updates are disabled.
                     if (string.Equals(req.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
                     {
-                        var settings = configBackend.GetCardTechnologySettings();
+                        var body = await Deserialize<CardTechnologyBody>(req);
+                        var settings = configBackend.UpdateCardTechnology(body?.TecnologyCard ?? string.Empty);
                         await WriteJson(res, new
                         {
                             tecnologyCard = settings.TecnologyCard,

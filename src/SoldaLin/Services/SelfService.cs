@@ -30,6 +30,18 @@ namespace SoldaLin.Services {
         string? LicenseMessage,
         DateTime Timestamp);
 
+    public record TrayStatusResponse(
+        string TrayName,
+        bool Running,
+        bool BackendAvailable,
+        bool IsReading,
+        int? ActiveDeviceId,
+        string? DeviceName,
+        string StatusMessage,
+        string? LicenseStatus,
+        string? LicenseMessage,
+        DateTime LastHeartbeat);
+
     internal record struct LicenseRuntimeState(string Status, string Message, DateTime Timestamp);
     internal record struct ServiceStatusData(bool Running, bool Installed, string Message);
 
