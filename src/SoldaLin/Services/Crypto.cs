@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace SoldaLin.Services;
 
 /// <summary>
-/// Valid is the zero value, so a default LicenseValidationResult reads as Valid.
+/// ReaderBackend shows Valid as "valid", Missing as "missing" and any other as "invalid".
 /// </summary>
 public enum LicenseValidationStatus { Valid, Missing, Invalid, Expired }
 
