@@ -165,13 +165,15 @@ public sealed class UsbBadgeReader : IDisposable
                 CardRead?.Invoke(card);
                 token.WaitHandle.WaitOne(readInterval);
             }
-            else if (error != ErrorNoCard && Enumerate().Any(d => Text(d.szSerialNumber) == DeviceSerialNumber))
-            {
-                LogMessage?.Invoke($"Falha na leitura do cartão. Erro: {error}");
-                token.WaitHandle.WaitOne(RetryDelay);
-            }
             else if (error != ErrorNoCard)
             {
+                if (Enumerate().Any(d => Text(d.szSerialNumber) == DeviceSerialNumber))
+                {
+                    LogMessage?.Invoke($"Falha na leitura do cartão. Erro: {error}");
+                    token.WaitHandle.WaitOne(RetryDelay);
+                    continue;
+                }
+
                 lock (sync)
                 {
                     if (token.IsCancellationRequested)
