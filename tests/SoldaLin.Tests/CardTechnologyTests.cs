@@ -4,9 +4,14 @@ public class CardTechnologyTests : IDisposable
 {
     private static readonly string ConfigFile = Path.Combine(AppContext.BaseDirectory, "device-serviceConfig", "application.json");
 
-    public CardTechnologyTests() => File.Delete(ConfigFile);
+    public CardTechnologyTests() => DeleteConfig();
 
-    public void Dispose() => File.Delete(ConfigFile);
+    public void Dispose() => DeleteConfig();
+
+    private static void DeleteConfig()
+    {
+        if (File.Exists(ConfigFile)) File.Delete(ConfigFile);
+    }
 
     [Fact]
     public async Task Settings_are_read_from_application_json_and_never_written()
