@@ -38,6 +38,7 @@ public class ApiTests
         Assert.Equal(1, (await api.Json("logs?tail=0")).GetProperty("lines").GetInt32());
         Assert.Equal(200, (await api.Json("logs?tail=abc")).GetProperty("lines").GetInt32());
         Assert.Equal(HttpStatusCode.NotFound, (await api.Http.GetAsync("nada")).StatusCode);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await api.Http.GetAsync("stop")).StatusCode);
         var preflight = await api.Http.SendAsync(new HttpRequestMessage(HttpMethod.Options, "status"));
         Assert.Equal(HttpStatusCode.NoContent, preflight.StatusCode);
         var foreign = new HttpRequestMessage(HttpMethod.Get, "status");

@@ -152,8 +152,18 @@ public sealed class LocalApiServer : IDisposable
 
         try
         {
-            // Routing uses the path only. The method is checked just for /config/card-technology
-            // and /tray/start and /tray/stop; other paths answer any method.
+            // Routing uses the path only. The method is checked for /config/card-technology, for
+            // /tray/start and /tray/stop, and here for the routes that start or stop reading or the
+            // service, so a cross-site GET without an Origin header changes nothing; other paths
+            // answer any method.
+            if (req.Url?.AbsolutePath is "/start" or "/stop" or "/service/start" or "/service/stop" or "/service/restart"
+                && !string.Equals(req.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
+            {
+                res.StatusCode = 405;
+                res.Close();
+                return;
+            }
+
             switch (req.Url?.AbsolutePath)
             {
                 case "/status":
@@ -412,15 +422,18 @@ public sealed class LocalApiServer : IDisposable
                     res.Headers["Cache-Control"] = "no-cache";
                     res.Headers["Connection"] = "keep-alive";
 
-                    // Added under the lock because BroadcastCard walks this list from the thread
-                    // that raises CardRead.
-                    lock (sseLock) { sseClients.Add(res); }
-
                     // Comentário ":ok" só para abrir o stream imediatamente. Mantemos a resposta
                     // aberta até o cliente sumir.
                     var hello = Encoding.UTF8.GetBytes(":ok\n\n");
-                    await res.OutputStream.WriteAsync(hello, 0, hello.Length);
-                    await res.OutputStream.FlushAsync();
+
+                    // Added and greeted under the lock because BroadcastCard walks this list and
+                    // writes to each client from the thread that raises CardRead.
+                    lock (sseLock)
+                    {
+                        sseClients.Add(res);
+                        res.OutputStream.Write(hello, 0, hello.Length);
+                        res.OutputStream.Flush();
+                    }
                     // Break without Close: the response stays open and registered, and only a
                     // failed write in BroadcastCard or Dispose closes it.
                     break;

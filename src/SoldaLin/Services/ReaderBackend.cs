@@ -477,13 +477,13 @@ namespace SoldaLin.Services
                     {
                         // Even when the service is already stopped, local reading is cleared so
                         // this process does not keep reading on its own.
-                        StopReadingInternal();
+                        StopReading();
                         return GetServiceStatusResponse(force: true, messageOverride: "Serviço já está parado.");
                     }
 
                     controller.Stop();
                     controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-                    StopReadingInternal();
+                    StopReading();
                     return GetServiceStatusResponse(force: true, messageOverride: "Serviço parado.");
                 }
 
@@ -493,7 +493,7 @@ namespace SoldaLin.Services
                 {
                     controller.Stop();
                     controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-                    StopReadingInternal();
+                    StopReading();
                 }
 
                 controller.Start();
@@ -665,7 +665,7 @@ namespace SoldaLin.Services
                 facilityValue = int.Parse(facility, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
             }
 
-            var wiegandValue = int.Parse(wiegand, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
+            var wiegandValue = long.Parse(wiegand, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
 
             return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{facilityValue}{wiegandValue}");
         }
